@@ -348,8 +348,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             {
                 foreach (string itemtype in _ItemTypes.Where(e => !string.IsNullOrEmpty(e) && !string.IsNullOrEmpty(e.Replace(" ", ""))).Select(e => e.Trim()).ToList())
                 {
-                    foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_DESCENDANT_TYPE) != null &&
-                                                                e.Element(INVENTORY_DESCENDANT_TYPE)
+                    foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_TYPE) != null &&
+                                                                e.Element(INVENTORY_TYPE)
                                                                 .Value.Trim() == itemtype.ToString()).ToList())
                     {
                         xAllTypeLines.Add(line);
@@ -378,8 +378,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             {
                 foreach (string itemtype in _ItemTypes.Where(e => !string.IsNullOrEmpty(e) && !string.IsNullOrEmpty(e.Replace(" ", ""))).Select(e => e.Trim()).ToList())
                 {
-                    foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_DESCENDANT_TYPE) != null &&
-                                                                e.Element(INVENTORY_DESCENDANT_TYPE)
+                    foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_TYPE) != null &&
+                                                                e.Element(INVENTORY_TYPE)
                                                                 .Value.Trim() == itemtype.ToString()).ToList())
                     {
                         xTypeLines.Add(line);

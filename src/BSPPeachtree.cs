@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace Obdalia.Int.Platform.BSPPeachtree
 {
-    public class BSPPeachtree : BSPBasePlugin
+    public partial class BSPPeachtree : BSPBasePlugin
     {
         #region Private Members
 
@@ -549,7 +549,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 // On success the rebuilt configuration goes into the response. On failure the
                 // catch block still rebuilds it, but sends a response built with the error flag,
                 // and _sError holds the message.
-                return WriteFrameworkResponseXml(ReBuildConfig());
+                return WriteFrameworkResponseXml(ReBuildConfig(), true);
             }
             catch (Exception e)
             {

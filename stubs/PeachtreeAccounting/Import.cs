@@ -1,0 +1,69 @@
+// Stand-in for the accounting package's SDK (a COM server that runs only inside the Windows
+// accounting program): the importer, which appends the records of a file to the company's books.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace PeachtreeAccounting
+{
+    public class Import
+    {
+        private readonly string _sCompany;
+        private readonly PeachwIEObj _eObject;
+        private string _sFile = null;
+
+        internal Import(string sCompany, PeachwIEObj eObject)
+        {
+            _sCompany = sCompany;
+            _eObject = eObject;
+        }
+
+        public void ClearImportFieldList()
+        {
+        }
+
+        public void SetFilename(string sFile)
+        {
+            _sFile = sFile;
+        }
+
+        public void SetFileType(PeachwIEFileType eType)
+        {
+        }
+
+        /// <summary>
+        /// Appends each record of the file under the data file's root and returns one GUID a
+        /// record. The package derives a sales order's or invoice's receivable amount from its
+        /// lines, and opens a new sales order.
+        /// </summary>
+        public void ImportAndReturnGUIDs(out string[] guids)
+        {
+            XElement xImport = XDocument.Load(_sFile).Root;
+            string sDataFile = CompanyData.FilePath(_sCompany, _eObject);
+            XDocument xData = File.Exists(sDataFile) ? XDocument.Load(sDataFile) : new XDocument(new XElement(xImport.Name));
+            List<string> lstGuids = new List<string>();
+
+            foreach (XElement xRecord in xImport.Elements().ToList())
+            {
+                if (xRecord.Element("GUID") == null)
+                    xRecord.AddFirst(new XElement("GUID", Guid.NewGuid().ToString("B")));
+                if (_eObject == PeachwIEObj.peachwIEObjSalesOrders && xRecord.Element("Closed") == null)
+                    xRecord.Add(new XElement("Closed", "FALSE"));
+                if (_eObject == PeachwIEObj.peachwIEObjSalesOrders || _eObject == PeachwIEObj.peachwIEObjSalesJournal)
+                {
+                    decimal dTotal = xRecord.Elements().Where(e => e.Name == "SOLines" || e.Name == "SalesLines")
+                        .Elements().Elements("Amount").Sum(a => decimal.Parse(a.Value, NumberStyles.Float));
+                    xRecord.SetElementValue("Accounts_Receivable_Amount", (-dTotal).ToString());
+                }
+                xData.Root.Add(xRecord);
+                lstGuids.Add(xRecord.Element("GUID").Value);
+            }
+
+            xData.Save(sDataFile);
+            guids = lstGuids.ToArray();
+        }
+    }
+}
