@@ -574,9 +574,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
                 foreach (string s in dShipDetail.Keys)
                 {
-                    // Matching uses Contains on the composite key, so an item ID that is a
-                    // substring of another line's key also matches.
-                    if (s.Contains(sItemID))
+                    // The item part of the composite key must equal the shipped item ID.
+                    if (s.Substring(s.IndexOf('|') + 1) == sItemID)
                     {
                         bItemIDChecker = false;
                         if (!_duplicateItems.ContainsKey(sItemID))
@@ -877,7 +876,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     foreach (string _sItemId in dShipDetail.Keys)
                     {
-                        if (_sItemId.Contains(s))
+                        if (_sItemId.Substring(_sItemId.IndexOf('|') + 1) == s)
                         {
                             DupNum = dItemSerialNum[s];
                             dDup.Add(_sItemId, DupNum);
@@ -972,7 +971,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 }
             }
             if (_bTax == false)
-                throw new Exception(string.Format("Item Tax {0} is not existed in Sage 50.", _sAdditionSalesTax));
+                throw new Exception(string.Format("Item Tax {0} is not existed in Sage 50.", _sTaxID));
 
             return true;
         }
