@@ -91,10 +91,11 @@ namespace PeachtreeAccounting
         {
             DateTime dtCutoff = dtDate.Date.AddDays(iDays);
             List<XElement> records = CompanyData.Load(_sCompany, eJournal).Root.Elements().ToList();
-            List<int> positions = Enumerable.Range(0, records.Count)
-                .Where(i => DateTime.Parse(records[i].Element("Date_Due").Value) >= dtCutoff).ToList();
+            // A document imported without a due date is due on its date.
+            DateTime[] dueDates = records.Select(r => DateTime.Parse((string)r.Element("Date_Due") ?? r.Element("Date").Value)).ToArray();
+            List<int> positions = Enumerable.Range(0, records.Count).Where(i => dueDates[i] >= dtCutoff).ToList();
 
-            dtDueDate = positions.Select(i => DateTime.Parse(records[i].Element("Date_Due").Value)).ToArray();
+            dtDueDate = positions.Select(i => dueDates[i]).ToArray();
             sTxnNo = positions.Select(i => (string)records[i].Element(sNumber)).ToArray();
             sPartnerName = positions.Select(i => (string)records[i].Element(sPartner + "_Name")).ToArray();
             dAmount = positions.Select(i => Amount(records[i].Element("Accounts_Receivable_Amount"))).ToArray();

@@ -63,6 +63,7 @@ namespace BSPPeachtree.Tests
             XmlNode read = Run(p => p.ImportTransactions, Set(Request("ImportTransactions-invoice"), "TRANSACTIONKEY", "IN;WEB-1001;2026-12-10T00:00:00"));
             Assert.Equal(new[] { "-150", "-120" }, Texts(read, "//PAW_Invoice/SalesLines/SalesLine/Amount"));
             Assert.Equal(new[] { "1", "2" }, Texts(read, "//PAW_Invoice/SalesLines/SalesLine/SalesOrderDistributionNumber"));
+            Assert.Contains("WEB-1001", Texts(Run(p => p.GetTransactionList, Request("GetTransactionList-invoices")), "//TransactionID"));
 
             XmlNode unnumbered = Run(p => p.ExportTransactions, Set(Set(Request("ExportTransactions-purchaseorder"), "NEXTNUM.NEXTDOCNUMEMPTY", "true"), "NEXTNUM.NEXTDOCNUMPREFIXFLAG", "false"));
             Assert.Equal("Info: OK", Status(unnumbered));
