@@ -12,11 +12,6 @@ namespace BSPHost
     {
         public static int Main(string[] args)
         {
-            if (args.Length != 2)
-            {
-                Console.Error.WriteLine("usage: BSPHost <Method> <request.xml>");
-                return 2;
-            }
             try
             {
                 XmlDocument xmlRequest = new XmlDocument();
