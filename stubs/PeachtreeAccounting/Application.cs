@@ -114,8 +114,8 @@ namespace PeachtreeAccounting
 
         /// <summary>
         /// For the sales order with the GUID, one entry per line with an item, in order: its
-        /// distribution number, the quantity shipped by the invoice lines applied to it, and the
-        /// quantity that remains.
+        /// distribution number, the quantity shipped by the invoice lines applied to it (a
+        /// serialised run counted once), and the quantity that remains.
         /// </summary>
         public void GetSOLineItemRemInfo(out int[] iDistNum, out double[] dRemaining, out double[] dShipped, string sGuid)
         {
@@ -123,7 +123,7 @@ namespace PeachtreeAccounting
                 .First(o => (string)o.Element("GUID") == sGuid);
             string sOrderNumber = (string)xOrder.Element("Sales_Order_Number");
             List<XElement> invoiceLines = CompanyData.Load(_sCompany, PeachwIEObj.peachwIEObjSalesJournal).Root
-                .Elements().Elements("SalesLines").Elements("SalesLine")
+                .Elements().SelectMany(i => CompanyData.CountedLines(i.Elements("SalesLines").Elements("SalesLine")))
                 .Where(l => (string)l.Element("Apply_To_Sales_Order") == "TRUE" && (string)l.Element("SalesOrderNumber") == sOrderNumber)
                 .ToList();
             List<XElement> lines = xOrder.Elements("SOLines").Elements("SOLine")

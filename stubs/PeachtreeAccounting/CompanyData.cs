@@ -1,5 +1,6 @@
 // Stand-in for the accounting package's SDK (a COM server that runs only inside the Windows
 // accounting program): the company's books, one XML data file per object in the company folder.
+using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
 
@@ -21,6 +22,31 @@ namespace PeachtreeAccounting
             if (!File.Exists(sFile))
                 throw new FileNotFoundException("The company holds no data for " + eObject + ".", sFile);
             return XDocument.Load(sFile);
+        }
+
+        /// <summary>
+        /// The lines as the package reads them: consecutive lines with the same distribution number
+        /// (SalesOrderDistributionNumber, or DistributionNumber on an order) and item, one
+        /// Serial_Number each, are one serialised line, so only the first of such a run is kept.
+        /// </summary>
+        public static IEnumerable<XElement> CountedLines(IEnumerable<XElement> lines)
+        {
+            XElement xPrevious = null;
+            foreach (XElement xLine in lines)
+            {
+                bool bSameRun = xPrevious != null && xLine.Element("Serial_Number") != null
+                    && xPrevious.Element("Serial_Number") != null
+                    && DistributionNumber(xLine) == DistributionNumber(xPrevious)
+                    && (string)xLine.Element("Item_ID") == (string)xPrevious.Element("Item_ID");
+                if (!bSameRun)
+                    yield return xLine;
+                xPrevious = xLine;
+            }
+        }
+
+        private static string DistributionNumber(XElement xLine)
+        {
+            return (string)xLine.Element("SalesOrderDistributionNumber") ?? (string)xLine.Element("DistributionNumber");
         }
 
         /// <summary>

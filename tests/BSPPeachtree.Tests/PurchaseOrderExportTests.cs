@@ -130,7 +130,7 @@ namespace BSPPeachtree.Tests
         }
 
         [Fact]
-        public void CustomerVerification_PartnerSettingsCreateACustomerWithAnIndexedId()
+        public void CustomerVerification_PartnerSettingsCreateACustomerOnceAndFindItByItsContact()
         {
             // WEBSHOP's partner settings enable creation with the Email criterion, although the
             // request's configuration does not; no contact has the order's email.
@@ -138,11 +138,14 @@ namespace BSPPeachtree.Tests
             Assert.Equal("Info: OK", Status(first));
             Assert.Equal("Customer NorthwindTraders0001 is created in Sage 50", first.SelectSingleNode("ResponseStatus/Status[@StatusSeverity='Warning']/@StatusMessage").Value);
 
+            // The created customer's bill-to contact carries the email, so the next order finds it.
             XmlNode second = Run(p => p.ExportTransactions, Request("ExportTransactions-newcustomer"));
-            Assert.Contains("NorthwindTraders0002", second.OuterXml);
-            Assert.Equal(new[] { "ALDRED", "BAKER", "CHAPMAN", "NorthwindTraders0001", "NorthwindTraders0002" },
+            Assert.Equal("Info: OK", Status(second));
+            Assert.Empty(second.SelectNodes("ResponseStatus/Status[@StatusSeverity='Warning']"));
+            Assert.Equal(new[] { "ALDRED", "BAKER", "CHAPMAN", "NorthwindTraders0001" },
                 Texts(Run(p => p.GetPartnerList, Request("GetPartnerList")), "//PAW_Customer/ID"));
-            Assert.Equal("NorthwindTraders0001", SalesOrders().SelectSingleNode("//Transactions[TransactionID='WEB-1001']/CustomerName").InnerText);
+            Assert.Equal(new[] { "NorthwindTraders0001", "NorthwindTraders0001" },
+                Texts(SalesOrders(), "//Transactions[starts-with(TransactionID, 'WEB-')]/CustomerName"));
         }
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Xml.Linq;
@@ -124,6 +126,18 @@ namespace BSPPeachtree.Tests
 
             XmlNode repeated = Run(p => p.ExportTransactions, Shipment("SO-1001", "ALDRED", Item("ARMCHAIR", "1", "S4", "S4")));
             Assert.Equal("Error: Serial number S4 for item ARMCHAIR has already been entered in this shipment.", Status(repeated));
+        }
+
+        [Fact]
+        public void SerialisedLine_CountsOnceInTheTotalAndTheShippedQuantity()
+        {
+            // The two serial lines of ARMCHAIR each carry the line's 240; tax is 26.40 * 240 / 440.
+            Assert.Equal("Info: OK", Status(Run(p => p.ExportTransactions, Shipment("SO-1001", "ALDRED", Item("ARMCHAIR", "2", "A-1", "A-2")))));
+            Assert.Equal(254.40m, Math.Round(decimal.Parse(Invoice("INV-2001", "2026-12-11")["Accounts_Receivable_Amount"].InnerText, CultureInfo.InvariantCulture), 2));
+
+            XmlNode rest = Run(p => p.ExportTransactions, Shipment("SO-1001", "ALDRED", Item("CHAIR", "4") + Item("INSTALL", "1")));
+            Assert.Equal("Info: OK", Status(rest));
+            Assert.Empty(Warnings(rest));
         }
 
         [Fact]
