@@ -21,8 +21,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
         /// <summary>
         /// Does the reverse of ConvertClassID, replacing the numeric class code with its display
-        /// name. It also covers the serial codes 10 and 11. Codes with no case, and items without a
-        /// class element, are left unchanged.
+        /// name. Codes with no case, and items without a class element, are left unchanged.
         /// </summary>
         private void ConvertClass(XElement ele)
         {
@@ -465,6 +464,15 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                         break;
                     case INVENTORY_CHARGE_ITEM:
                         classIDs.Add("7");
+                        break;
+                    case INVENTORY_SUB_STOCK_ITEM:
+                        classIDs.Add("9");
+                        break;
+                    case INVENTOR_SERIAL_STOCK_ITEM:
+                        classIDs.Add("10");
+                        break;
+                    case INVENTORY_SERIAL_ASSEMBLY:
+                        classIDs.Add("11");
                         break;
                 }
             }

@@ -326,7 +326,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 			// decode as that encoding.
 			string fileText = (File.ReadAllText(sFile, Encoding.GetEncoding(1252)));
 			XmlDocument xDoc = new XmlDocument() { InnerXml = fileText };
-			return xDoc.FirstChild;
+			return xDoc.DocumentElement;
 		}
 
 		/// <summary>

@@ -620,6 +620,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             catch (Exception ex)
             {
                 _sError = ex.Message;
+                throw;
             }
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return retXML;
@@ -791,12 +792,12 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     if (guids.Length < 1)
                     {
-                        LogTrace("_sError");
+                        throw new Exception(MSG_ERROR_EXPORTING);
                     }
                 }
                 else
                 {
-                    LogTrace("_sError");
+                    throw new Exception(MSG_ERROR_EXPORTING);
                 }
             }
             catch (Exception e)

@@ -642,9 +642,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                     {
                         XElement xmlAddItem = GetAdditionalItemInfo(key);
                         if (dItemSerialNum.ContainsKey(key)){                            
-                            // sCheckAdditional keeps each serialized item from being written again
-                            // when the same Item_ID appears on several shipment Item elements; the
-                            // non-serial branch has no such guard.
+                            // sCheckAdditional keeps each item from being written again when the
+                            // same Item_ID appears on several shipment Item elements.
                             if (!sCheckAdditional.Contains(key)){
                                 sCheckAdditional.Add(key);
                                 // One SalesLine per serial number, each carrying the full
@@ -742,7 +741,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                     writer.WriteEndElement();
                                 }
                             }
-                        }else{
+                        }else if (!sCheckAdditional.Contains(key)){
+                            sCheckAdditional.Add(key);
                             writer.WriteStartElement("SalesLine");
                             writer.WriteElementString("Quantity", dAdditionalItem[key].ToString());
                             writer.WriteElementString("SalesOrderDistributionNumber", "0");
@@ -759,9 +759,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                 writer.WriteElementString("Unit_Price", (dPrice * -1).ToString());
                                 dAmount = dAdditionalItem[key] * dPrice;
                                 writer.WriteElementString("Amount", (dAmount * -1).ToString());
-                                // Add here throws if the key is already present, unlike the serial
-                                // branch which checks first; dAdditionalItemAmount is reset only
-                                // at the start of WriteSOExportLines.
+                                // dAdditionalItemAmount is reset only at the start of
+                                // WriteSOExportLines.
                                 dAdditionalItemAmount.Add(key, dAmount);
                             }
                             else

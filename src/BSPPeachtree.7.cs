@@ -107,8 +107,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             // Returns the shipped fraction of the taxable document total applied to dAmount.
             // Example: taxable lines worth 200, of which 50 ship, plus 10 in additional amounts,
             // with dAmount 16 gives (60 / 200) * 16 = 4.8. If no taxable line has a price, totdoc
-            // stays 0 and the double division yields NaN or Infinity rather than throwing.
-            return (totshp / totdoc) * dAmount;
+            // stays 0 and the tax is 0.
+            return totdoc == 0 ? 0 : (totshp / totdoc) * dAmount;
         }
 
         /// <summary>

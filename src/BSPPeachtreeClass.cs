@@ -518,10 +518,9 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                         GetBoolValue(FRAMEWORK_PARAM_NEXT_IN_NUM_PREFIX_FLAG, false, bUsePartnerLevelSettings);
                 _sNextInNumPrefix = _oConfigSettings.
                                         GetValue(FRAMEWORK_PARAM_NEXT_IN_NUM_PREFIX, "", bUsePartnerLevelSettings);
-                // Double.Parse throws when the next invoice number setting is missing, because its
-                // default is an empty string.
+                // A missing next invoice number setting starts at 1, as SetupExportVars does.
                 _dNextInvoiceNumber =
-                        Double.Parse(_oConfigSettings.GetValue(FRAMEWORK_PARAM_NEXT_IN_NUM, "", bUsePartnerLevelSettings));
+                        Double.Parse(_oConfigSettings.GetValue(FRAMEWORK_PARAM_NEXT_IN_NUM, "1", bUsePartnerLevelSettings));
             }
         }
 
@@ -950,6 +949,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             catch (Exception ex)
             {
                 _sError = ex.Message;
+                throw;
             }
 
             XmlNode xmlDetail = WriteTxnImportXml(sFile, null);
@@ -1025,6 +1025,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             catch (Exception ex)
             {
                 _sError = ex.Message;
+                throw;
             }
 
             XmlNode xmlDetail = WriteTxnImportXml(sFile, null);

@@ -67,6 +67,9 @@ namespace BSPPeachtree.Tests
             request.SelectSingleNode("//Parameter[@Name='ITEMTYPES']").ParentNode.RemoveChild(request.SelectSingleNode("//Parameter[@Name='ITEMTYPES']"));
             Assert.Equal(8, Run(p => p.ImportTransactions, request).SelectNodes("//PAW_Item").Count);
 
+            Set(request, "CLASSID", "Substock item");
+            Assert.Equal(new[] { "SHIRT-S", "SHIRT-M" }, Texts(Run(p => p.ImportTransactions, request), "//PAW_Item/ID"));
+
             Set(request, "CLASSID", "Stock item");
             Assert.Equal(new[] { "ARMCHAIR", "CHAIR", "LAMP", "SHIRT", "SHIRT-S", "SHIRT-M" }, Texts(Run(p => p.ImportTransactions, request), "//PAW_Item/ID"));
 

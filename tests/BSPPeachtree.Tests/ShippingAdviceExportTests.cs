@@ -99,6 +99,20 @@ namespace BSPPeachtree.Tests
             Assert.Equal("-90", extra["Unit_Price"].InnerText);
             Assert.Equal("-180", extra["Amount"].InnerText);
             Assert.Equal("1", extra["Tax_Type"].InnerText);
+
+            // The same extra item on two shipment items gives one line with both quantities.
+            request = Set(Set(Shipment("SO-1001", "ALDRED", Item("DESKSET", "2") + Item("DESKSET", "1")), "ALLOWOVERSHIPMENT", "true"), "NEXTINNUM.NEXTDOCUMENTNUMBER", "3001");
+            Assert.Equal("Info: OK", Status(Run(p => p.ExportTransactions, request)));
+            Assert.Equal(new[] { "3" }, Texts(Invoice("INV-3001", "2026-12-11"), "SalesLines/SalesLine[Item_ID='DESKSET']/Quantity"));
+        }
+
+        [Fact]
+        public void Export_WithNoTaxableLineGivesNoTax()
+        {
+            string sTaxTypes = Path.Combine(_sCompany, "ItemTaxTypes.xml");
+            File.WriteAllText(sTaxTypes, File.ReadAllText(sTaxTypes).Replace("TRUE", "FALSE"));
+            Assert.Equal("Info: OK", Status(Run(p => p.ExportTransactions, Request("ExportTransactions-shippingadvice"))));
+            Assert.Equal(new[] { "0" }, Texts(Invoice("INV-2001", "2026-12-11"), "SalesLines/SalesLine[Description='Sales tax']/Amount"));
         }
 
         [Fact]
