@@ -138,11 +138,11 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 PeachtreeAccounting.Import objImport;
                 if (_bExpPOtoInv)
                 {
-                    objImport = (PeachtreeAccounting.Import)_oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesJournal);
+                    objImport = _oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesJournal);
                 }
                 else
                 {
-                    objImport = (PeachtreeAccounting.Import)_oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesOrders);
+                    objImport = _oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesOrders);
                 }
                 objImport.ClearImportFieldList();
                 objImport.SetFilename(sFile);
@@ -248,7 +248,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 }
 
                 // send file to Peachtree via COM
-                PeachtreeAccounting.Import objImport = (PeachtreeAccounting.Import)_oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesJournal);
+                PeachtreeAccounting.Import objImport = _oApplication.CreateImporter(PeachwIEObj.peachwIEObjSalesJournal);
 
                 objImport.ClearImportFieldList();
                 objImport.SetFilename(sFile);
@@ -578,7 +578,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             // Old output is removed first so a failed export can't be read as a fresh result by
             // GetXmlFromFile.
             File.Delete(sFile);
-            Export objExport = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjCustomerList);
+            Export objExport = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjCustomerList);
             objExport.SetFileExistsOption(peachwExpFileExistsOpt.peachwExpFileExistsOpt_OverwriteWithoutAsking);
             objExport.SetFileType(PeachwIEFileType.peachwIEFileTypeXML);
             objExport.SetFilename(sFile);
@@ -599,7 +599,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string filePath = Utils.GetHostedClientDataPath() + "PT-Contacts.xml";
             File.Delete(filePath);
             XmlNode retXML = null;
-            Export objExport = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjContactsList);
+            Export objExport = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjContactsList);
             objExport.SetFileExistsOption(peachwExpFileExistsOpt.peachwExpFileExistsOpt_OverwriteWithoutAsking);
             objExport.SetFileType(PeachwIEFileType.peachwIEFileTypeXML);
             objExport.SetFilename(filePath);
@@ -779,7 +779,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             File.WriteAllText(sFile, xmlCustomer.OuterXml);
             LogTrace(sFile);
             //send file to Peachtree via COM
-            PeachtreeAccounting.Import objImport = (PeachtreeAccounting.Import)_oApplication.CreateImporter(PeachwIEObj.peachwIEObjCustomerList);
+            PeachtreeAccounting.Import objImport = _oApplication.CreateImporter(PeachwIEObj.peachwIEObjCustomerList);
 
             objImport.ClearImportFieldList();
             objImport.SetFilename(sFile);

@@ -197,7 +197,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             LogMethodStarted(_sCLASS_NAME, sMethodName);
             // ToList takes a snapshot first, because each line gains a child and loses
             // Sales_Prices while the loop runs. Every line must have Sales_Prices.
-            foreach (XElement line in xLocationLines.Elements().Select(line => line).ToList())
+            foreach (XElement line in xLocationLines.Elements().ToList())
             {
                 XElement priceLevel = line.Element("Sales_Prices");
                 GetPriceLevelElement(line, INVENTORY_PRICE_LEVEL_1, priceLevel);
@@ -215,7 +215,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         {
             const string sMethodName = "CheckPriceLevelFilter()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
-            foreach (XElement line in xLocationLines.Elements().Select(line => line).ToList())
+            foreach (XElement line in xLocationLines.Elements().ToList())
             {
                 XElement priceLevel = line.Element("Sales_Prices");
                 GetPriceLevelElementForCatalog(line, xItemDefault, priceLevel);
@@ -301,7 +301,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         {
             const string sMethodName = "CheckLocationFilter()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
-            List<XElement> xPTClassLines = xActiveLines.Elements().Select(line => line).ToList();
+            List<XElement> xPTClassLines = xActiveLines.Elements().ToList();
             // With no location list, the input container itself is handed back. With a list, only
             // lines whose "Location" custom field equals a requested ID are copied. A line whose
             // fields hold more than one requested ID is added once per match.
@@ -349,7 +349,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_TYPE) != null &&
                                                                 e.Element(INVENTORY_TYPE)
-                                                                .Value.Trim() == itemtype.ToString()).ToList())
+                                                                .Value.Trim() == itemtype).ToList())
                     {
                         xAllTypeLines.Add(line);
                     }
@@ -379,7 +379,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     foreach (XElement line in xPTItemLines.Where(e => e.Element(INVENTORY_TYPE) != null &&
                                                                 e.Element(INVENTORY_TYPE)
-                                                                .Value.Trim() == itemtype.ToString()).ToList())
+                                                                .Value.Trim() == itemtype).ToList())
                     {
                         xTypeLines.Add(line);
                     }
@@ -398,7 +398,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         {
             const string sMethodName = "CheckClassIDFilter()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
-            List<XElement> xPTItemLines = xTypeLines.Elements().Select(line => line).ToList();
+            List<XElement> xPTItemLines = xTypeLines.Elements().ToList();
             // Only the first requested class ID decides whether the filter applies, so the array
             // must have at least one entry. When it equals INVENTORY_ALL_CLASS_IDS, the input
             // container is passed through as is.
@@ -485,7 +485,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             const string sMethodName = "CheckActiveFilter()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
 
-            List<XElement> xPTClassLines = xClassLines.Elements().Select(line => line).ToList();
+            List<XElement> xPTClassLines = xClassLines.Elements().ToList();
             // Only the active and inactive values filter lines. Any other value except
             // INVENTORY_ALL leaves the output empty. Items missing isInactive are excluded
             // whenever filtering applies.
@@ -588,7 +588,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 // stale items. File.Delete does not throw when the file is absent.
                 File.Delete(sExporterFile);
 
-                Export oExporter = (Export)(_oApplication.CreateExporter(PeachwIEObj.peachwIEObjInventoryItemsList));
+                Export oExporter = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjInventoryItemsList);
 
                 // Item export setup
                 SetupItemFields(oExporter);

@@ -396,13 +396,13 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 // deleted first.
                 File.Delete(sFile);
 
-                PeachtreeAccounting.Export oExporter = (PeachtreeAccounting.Export)_oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
+                PeachtreeAccounting.Export oExporter = _oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
 
                 oExporter.ClearExportFieldList();
 
                 // Field 0 is the item ID. The second field is the sales price column for the
                 // current level.
-                AddToFieldList(oExporter, (short)0); //item ID
+                AddToFieldList(oExporter, 0); //item ID
                 AddToFieldList(oExporter, GetPriceLevelField()); //item price at the price level
 
                 oExporter.SetFileExistsOption(PeachtreeAccounting.peachwExpFileExistsOpt.peachwExpFileExistsOpt_OverwriteWithoutAsking);
@@ -902,7 +902,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string _sEND_POINT =
                 "GetWASSalesOrder()";
             LogMethodStarted(_sCLASS_NAME, _sEND_POINT);
-            PeachtreeAccounting.Export oExporter = (PeachtreeAccounting.Export)_oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjSalesOrders);
+            PeachtreeAccounting.Export oExporter = _oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjSalesOrders);
 
             oExporter.ClearExportFieldList();
 
@@ -937,7 +937,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
             File.Delete(sFile);
 
-            PeachtreeAccounting.Export oExporter = (PeachtreeAccounting.Export)_oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjItemTaxTypes);
+            PeachtreeAccounting.Export oExporter = _oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjItemTaxTypes);
             oExporter.ClearExportFieldList();
 
             SetupExporterFile(oExporter, sFile);
@@ -985,7 +985,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string sFile = Utils.GetHostedClientDataPath() + "PT-exportsalestaxtxn.xml";
             File.Delete(sFile);
 
-            PeachtreeAccounting.Export oExporter = (PeachtreeAccounting.Export)_oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjSalesTaxCodes);
+            PeachtreeAccounting.Export oExporter = _oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjSalesTaxCodes);
             oExporter.ClearExportFieldList();
 
             SetupExporterFile(oExporter, sFile);
@@ -1013,7 +1013,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string sFile = Utils.GetHostedClientDataPath() + "PT-exportitemclasstxn.xml";
             File.Delete(sFile);
 
-            PeachtreeAccounting.Export oExporter = (PeachtreeAccounting.Export)_oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
+            PeachtreeAccounting.Export oExporter = _oApplication.CreateExporter(PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
             oExporter.ClearExportFieldList();
 
             SetupExporterFile(oExporter, sFile);

@@ -772,7 +772,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 		/// <param name="sFile">_sFile path.</param>
 		private void GetPTInvoice(string sFile)
 		{
-			Export exporter = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjSalesJournal);
+			Export exporter = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjSalesJournal);
 			exporter.ClearExportFieldList();
 
 			SetupExporterFile(exporter, sFile);
@@ -804,7 +804,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 		/// <param name="sFile">_sFile path.</param>
 		private void GetPTPurchaseOrder(string sFile)
 		{
-			Export exporter = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjPurchaseOrderJournal);
+			Export exporter = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjPurchaseOrderJournal);
 			exporter.ClearExportFieldList();
 
 			SetupExporterFile(exporter, sFile);
@@ -829,7 +829,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 		/// <param name="sFile">_sFile path.</param>
 		private void GetPTSalesOrder(string sFile)
 		{
-			Export exporter = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjSalesOrders);
+			Export exporter = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjSalesOrders);
 			exporter.ClearExportFieldList();
 
 			SetupExporterFile(exporter, sFile);

@@ -39,7 +39,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				Export
 					oExporter =
-						(Export)_oApplication.CreateExporter(
+						_oApplication.CreateExporter(
 							PeachtreeAccounting.PeachwIEObj.peachwIEObjSalesOrders);
 
 				// Request parameters must be read before the fields are set up, since the filters
@@ -102,8 +102,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 					// e.g. order 1005 on 3 March 2024 gives a key built from "1005" and
 					// "2024-03-03T00:00:00".
 					WriteElement(xw, INVENTORY_TRANSACTION_KEY, CreateTxnKey(DOCKEY_SO, item.Element(PT_XML_SO_NUM).Value, dTxnDate.ToString("yyyy-MM-dd'T'HH:mm:ss")));
-					WriteElement(xw, "TransactionAmount", item.Element(PT_XML_ACCOUNT_RECE_AMOUNT).Value.ToString());
-					WriteElement(xw, "TransactionDate", item.Element(PT_XML_DATE).Value.ToString());
+					WriteElement(xw, "TransactionAmount", item.Element(PT_XML_ACCOUNT_RECE_AMOUNT).Value);
+					WriteElement(xw, "TransactionDate", item.Element(PT_XML_DATE).Value);
 					WriteElement(xw, "TransactionType", sTxnType);
 					xw.WriteEndElement();
 				}
@@ -175,7 +175,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				Export
 					oExporter =
-						(Export)_oApplication.CreateExporter(
+						_oApplication.CreateExporter(
 		                                             PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
 
 				ReadRequestParams(xmlRequest);
@@ -241,7 +241,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 				doc.Load(ms);
 
 				LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
-				LogTrace(doc.DocumentElement.OuterXml.ToString());
+				LogTrace(doc.DocumentElement.OuterXml);
 
 				return doc.DocumentElement;
 			}
@@ -271,7 +271,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				Export
 					oExporter =
-						(Export)_oApplication.CreateExporter(
+						_oApplication.CreateExporter(
 		                                             PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
 
 				SetupInventoryVars();
@@ -359,7 +359,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				Export
 					oExporter =
-						(Export)_oApplication.CreateExporter(
+						_oApplication.CreateExporter(
 		                                             PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemsList);
 
 				SetupInventoryVars();
@@ -383,7 +383,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 				File.Delete(spath2);
 
 				oExporter =
-					(Export)_oApplication.CreateExporter(
+					_oApplication.CreateExporter(
 		                                             PeachtreeAccounting.PeachwIEObj.peachwIEObjInventoryItemDefaults);
 				SetupExporterFile(oExporter, spath2);
 

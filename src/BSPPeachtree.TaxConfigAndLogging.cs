@@ -26,7 +26,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             // The old export is removed first so a failed export cannot leave stale data to be
             // read back.
             File.Delete(outputFile);
-            Export dataExporter = (Export)_oApplication.CreateExporter(PeachwIEObj.peachwIEObjInventoryItemsList);
+            Export dataExporter = _oApplication.CreateExporter(PeachwIEObj.peachwIEObjInventoryItemsList);
             dataExporter.ClearExportFieldList();
             AddToFieldList(dataExporter, 0); // Unit Code 
             AddToFieldList(dataExporter, 24); // Item ID 
