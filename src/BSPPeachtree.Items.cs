@@ -186,8 +186,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         private void GetCustomeField(XElement ele, XElement field, string sFieldName)
         {
             XElement xCustomeField = new XElement(sFieldName);
-            string sCustomeFiledValue = field.Element(INVENTORY_VALUE).Value;
-            xCustomeField.Value = sCustomeFiledValue;
+            xCustomeField.Value = field.Element(INVENTORY_VALUE).Value;
             ele.Add(xCustomeField);
         }
 
@@ -580,8 +579,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 // The assertion lets the file delete and the export write under the hosted data
                 // path even when callers lack file permission; the finally block always reverts
                 // it, including on failure.
-                FileIOPermission writePermission = new FileIOPermission(PermissionState.Unrestricted);
-                writePermission.Assert();
+                new FileIOPermission(PermissionState.Unrestricted).Assert();
 
                 string sExporterFile = Obdalia.Int.Pub.Utils.Utils.GetHostedClientDataPath() + "PT-items.xml";
                 // Removes the previous run's output first so the response cannot be built from

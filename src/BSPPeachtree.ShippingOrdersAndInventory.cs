@@ -60,7 +60,6 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 				}
 
 				XmlNode dXml = GetXmlFromFile(spath);
-				GetTxnSOListXml(dXml, DOCUMENTTYPE_WAREHOUSE_SHIPPING_ORDER_DISPLAY   );
 				return WriteFrameworkResponseXml(GetTxnSOListXml(dXml, DOCUMENTTYPE_WAREHOUSE_SHIPPING_ORDER_DISPLAY  ), false);
 			}
 			catch (Exception ex)

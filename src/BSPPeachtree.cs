@@ -575,7 +575,6 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         public override XmlNode ImportTransactions(XmlNode xmlRequest)
         {
             String methodName = "ImportTransactions()";
-            XmlNode xmlResponseNode = null;
             LogMethodStarted(_sCLASS_NAME, methodName);
             // The processing mode decides which branch runs. Shipment mode goes to the inventory
             // and catalog reports; every other mode goes to the transaction file export.
@@ -600,7 +599,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                     GetPTTxn(PTImportTxnsTempFile);
 
                     //Write the response to return to Framework
-                    return WriteFrameworkResponseXml(WriteTxnImportXml(PTImportTxnsTempFile, xmlResponseNode), false);
+                    return WriteFrameworkResponseXml(WriteTxnImportXml(PTImportTxnsTempFile, null), false);
                 }
                 catch (Exception exce)
                 {
