@@ -110,18 +110,18 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string sMethodName = "DoExportTxns()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
             //parsing to get the doc type first for sales order
-            XmlDocument xdoc1 = new XmlDocument();
-            xdoc1.LoadXml(_sExportData);
+            XmlDocument xdoc = new XmlDocument();
+            xdoc.LoadXml(_sExportData);
             string sDocType;
             // The root element must be the transaction element with a TransactionType attribute,
             // or this throws.
-            sDocType = xdoc1.SelectSingleNode(XML_ELEMENT_TRANSACTION).Attributes["TransactionType"].Value;
+            sDocType = xdoc.SelectSingleNode(XML_ELEMENT_TRANSACTION).Attributes["TransactionType"].Value;
             LogTrace("LogTrace" + sDocType.ToUpper());
             // check which transaction type we are dealing with then
             //this is a PO so we have to load up the submit xml and pass it to Peachtree
             if ((sDocType.ToUpper() == (DOCUMENTTYPE_PURCHASEORDER_DISPLAY).ToUpper()))
             {
-                CheckCustomerCreation(xdoc1);
+                CheckCustomerCreation(xdoc);
                 // peashtree file needs to be in peachtree's base directory for some strange reason,I told it to use
                 // the php data directory but its arbitrarily not allowed
 
@@ -129,7 +129,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 // A PO can become an invoice (sales journal) or a sales order depending on
                 // _bExpPOtoInv.
                 System.IO.File.Delete(sFile);
-                if (!WriteExportTxn(sFile, xdoc1.SelectSingleNode(XML_ELEMENT_TRANSACTION)))
+                if (!WriteExportTxn(sFile, xdoc.SelectSingleNode(XML_ELEMENT_TRANSACTION)))
                 {
                     return;
                 }
@@ -190,18 +190,18 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
                 // The customer ID is read from the nested transaction's shipment order and must
                 // exist, or this throws.
-                var somePartner = xdoc1.SelectSingleNode(XML_ELEMENT_TRANSACTION).SelectSingleNode(XML_ELEMENT_TRANSACTION)
+                var sCustomerID = xdoc.SelectSingleNode(XML_ELEMENT_TRANSACTION).SelectSingleNode(XML_ELEMENT_TRANSACTION)
                                                 .SelectSingleNode(PT_XML_SHIPMENT).SelectSingleNode(PT_XML_ORDER).SelectSingleNode(PT_XML_CUSTOMER_ID).InnerText;
 
-                XElement w_xdoc = XElement.Parse(_sExportData).Descendants(PT_XML_ORDER).First();
+                XElement xOrder = XElement.Parse(_sExportData).Descendants(PT_XML_ORDER).First();
                 // The shipping advice must name the sales order it fulfils; without it there is
                 // nothing to invoice against.
-                if (w_xdoc.Element(PT_XML_APPLY_SO_NUM_INV) == null)
+                if (xOrder.Element(PT_XML_APPLY_SO_NUM_INV) == null)
                 {
                     throw new Exception(string.Format("{0} could not be empty.", PT_XML_APPLY_SO_NUM_INV));
                 }
                 // find related SO number first
-                string soNum = w_xdoc.Element(PT_XML_APPLY_SO_NUM_INV).Value;
+                string soNum = xOrder.Element(PT_XML_APPLY_SO_NUM_INV).Value;
 
                 #region find SO in map #2
                 string filePath = Utils.GetHostedClientDataPath() + "PT-importsotxn.xml";
@@ -217,7 +217,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 Dictionary<string, List<string>> serialItemInfo = new Dictionary<string, List<string>>(); // dectionary for holding <item,List<serial>> for Serial Items
 
                 //check customer id in sales order exists
-                CheckPartnerWarehouseSetting(somePartner, sDocType);
+                CheckPartnerWarehouseSetting(sCustomerID, sDocType);
 
                 //check so in system has not been checked
                 if (soXmlRes.SelectSingleNode(PT_XML_SALES_ORDERS).InnerXml == "")
@@ -235,14 +235,14 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
                 // Shipment quantities are taken with the order data at hand, so over- and
                 // under-shipment can be flagged against it.
-                shipmentInfo = GetShipmentInfo(w_xdoc, salesOrderInfo, soNum);//get shipment data <ItemNumber:Quantity>
+                shipmentInfo = GetShipmentInfo(xOrder, salesOrderInfo, soNum);//get shipment data <ItemNumber:Quantity>
 
-                serialItemInfo = GetSerialNum(w_xdoc, shipmentInfo); //get List<SerialNumber> for SerialItem i.e. <ItemNumber:List<SerialNum>>
+                serialItemInfo = GetSerialNum(xOrder, shipmentInfo); //get List<SerialNumber> for SerialItem i.e. <ItemNumber:List<SerialNum>>
 
                 #endregion
 
                 // create an sales journal entry for the shipment in map #1
-                if (!WriteShipmentExportTxn(sFile, soXmlRes.SelectSingleNode(PT_XML_SALES_ORDERS), w_xdoc, xdoc1.SelectSingleNode(XML_ELEMENT_TRANSACTION).SelectSingleNode(XML_ELEMENT_TRANSACTION), soNum, shipmentInfo, serialItemInfo))
+                if (!WriteShipmentExportTxn(sFile, soXmlRes.SelectSingleNode(PT_XML_SALES_ORDERS), xOrder, xdoc.SelectSingleNode(XML_ELEMENT_TRANSACTION).SelectSingleNode(XML_ELEMENT_TRANSACTION), soNum, shipmentInfo, serialItemInfo))
                 {
                     return;
                 }
@@ -394,22 +394,22 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 switch (key?.Trim())
                 {
                     case "First Name":
-                        string strVal1 = cusXML.SelectSingleNode("descendant::BillToFirstName")?.InnerText;
-                        sbXpath.Append(BuildMatchInsenCase("ContactFName", strVal1));
+                        string strFirstName = cusXML.SelectSingleNode("descendant::BillToFirstName")?.InnerText;
+                        sbXpath.Append(BuildMatchInsenCase("ContactFName", strFirstName));
                         sbName.Append(" ");
-                        sbName.Append(strVal1);
+                        sbName.Append(strFirstName);
                         break;
                     case "Last Name":
-                        string strVal2 = cusXML.SelectSingleNode("descendant::BillToLastName")?.InnerText;
-                        sbXpath.Append(BuildMatchInsenCase("ContactLName", strVal2));
+                        string strLastName = cusXML.SelectSingleNode("descendant::BillToLastName")?.InnerText;
+                        sbXpath.Append(BuildMatchInsenCase("ContactLName", strLastName));
                         sbName.Append(" ");
-                        sbName.Append(strVal2);
+                        sbName.Append(strLastName);
                         break;
                     case "Email":
-                        string strVal3 = cusXML.SelectSingleNode("descendant::EMail_Address")?.InnerText;
-                        sbXpath.Append(BuildMatchInsenCase("Email", strVal3));
+                        string strEmail = cusXML.SelectSingleNode("descendant::EMail_Address")?.InnerText;
+                        sbXpath.Append(BuildMatchInsenCase("Email", strEmail));
                         sbName.Append(" ");
-                        sbName.Append(strVal3);
+                        sbName.Append(strEmail);
                         break;
                     case "Phone":
                         BuildPhoneXpath(cusXML, sbXpath, sbName);
@@ -532,20 +532,20 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             try
             {
                 objExport.Export();
-                XmlNode tempID = GetXmlFromFile(filePath);
+                XmlNode xmlCustomers = GetXmlFromFile(filePath);
 
                 // Only IDs that start with the base followed by at least four digits count.
                 // Example: base "ACME" with existing "ACME0003" and "ACME0010" gives "ACME0011";
                 // with none it gives "ACME0001".
                 string regMatch = "^" + Regex.Escape(customerID.ToUpper()) + "[0-9]{4}";
                 LogTrace("regMatch" + regMatch);
-                XmlNodeList nodeIDList = tempID.SelectNodes("descendant::PAW_Customer/ID");
+                XmlNodeList nodeIDList = xmlCustomers.SelectNodes("descendant::PAW_Customer/ID");
                 int maxIDNum = 0;
                 foreach (XmlNode item in nodeIDList)
                 {
                     string inID = item.InnerText.ToUpper();
-                    var _match = Regex.Match(inID, regMatch);
-                    if (_match.Success)
+                    var match = Regex.Match(inID, regMatch);
+                    if (match.Success)
                     {
                         LogTrace("match found:" + inID);
                         // Reads exactly the four digits after the base; the regex already proved

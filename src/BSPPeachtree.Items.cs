@@ -111,7 +111,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
             foreach (XElement item in xPriceLevelLines.Elements())
             {
-                XElement xCustomField = item.Element(INVENTORY_CUSTOMER_FIELD);
+                XElement xCustomField = item.Element(INVENTORY_CUSTOM_FIELDS);
                 foreach (XElement field in xCustomField.Elements())
                 {
                     // Spaces are stripped from the description before matching, so "Special Note"
@@ -155,7 +155,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             string sCustomeFiledValue = string.Empty;
             foreach (XElement item in xPriceLevelLines.Elements())
             {
-                XElement xCustomField = item.Element(INVENTORY_CUSTOMER_FIELD);
+                XElement xCustomField = item.Element(INVENTORY_CUSTOM_FIELDS);
                 // Only custom fields 1 to 5 are read, and only those whose label exists in the
                 // defaults. Each one needs a matching Index in the item's custom fields, or the
                 // lookup below is null and throws.
@@ -300,7 +300,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         {
             const string sMethodName = "CheckLocationFilter()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
-            List<XElement> xPTClassLines = xActiveLines.Elements().ToList();
+            List<XElement> xPTActiveLines = xActiveLines.Elements().ToList();
             // With no location list, the input container itself is handed back. With a list, only
             // lines whose "Location" custom field equals a requested ID are copied. A line whose
             // fields hold more than one requested ID is added once per match.
@@ -310,7 +310,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                                             !string.IsNullOrEmpty(e.Replace(" ", "")))
                                                             .Select(e => e.Trim()).ToList())
                 {
-                    foreach (XElement line in xPTClassLines.Where(e => e.Element("CustomFields")
+                    foreach (XElement line in xPTActiveLines.Where(e => e.Element("CustomFields")
                                                                 .Elements()
                                                                 .Where(field => (field.Element("Description").Value.Replace(" ", "") == "Location" &&
                                                                 field.Element("Value").Value.Trim() == locationID))

@@ -556,7 +556,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 dQty = 0;
 
                 sItemID = n.Element(PT_XML_ITEM_ID) != null ? n.Element(PT_XML_ITEM_ID).Value : null;
-                string sPonum = n.Element(PT_XML_DIST_NUM) != null ? n.Element(PT_XML_DIST_NUM).Value : null;
+                string sDistNum = n.Element(PT_XML_DIST_NUM) != null ? n.Element(PT_XML_DIST_NUM).Value : null;
                
                 if (string.IsNullOrEmpty(sItemID))
                 {
@@ -607,11 +607,11 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                             // overship is allowed. For example, with 5 shipped against lines of 2
                             // and 4 remaining, the lines get 2 and 3.
                             int iDupCount = 0; 
-                            foreach (string _sItemID in _duplicateItems[sItemID])
+                            foreach (string sLineKey in _duplicateItems[sItemID])
                             {
-                                if ((dShipDetail[_sItemID] + dQty) <= dSODetail[_sItemID])
+                                if ((dShipDetail[sLineKey] + dQty) <= dSODetail[sLineKey])
                                 {
-                                    dShipDetail[_sItemID] = dShipDetail[_sItemID] + dQty;
+                                    dShipDetail[sLineKey] = dShipDetail[sLineKey] + dQty;
                                     break;
                                 }
                                 else
@@ -626,16 +626,16 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                         }
                                         else
                                         {
-                                            dShipDetail[_sItemID] = dShipDetail[_sItemID] + dQty;
+                                            dShipDetail[sLineKey] = dShipDetail[sLineKey] + dQty;
                                             _bOverShip = true;
                                         }
                                     }
                                     else
                                     {
-                                        if (dShipDetail[_sItemID] != dSODetail[_sItemID])
+                                        if (dShipDetail[sLineKey] != dSODetail[sLineKey])
                                         {
-                                            dQty = dQty - (dSODetail[_sItemID] - dShipDetail[_sItemID]);
-                                            dShipDetail[_sItemID] = dSODetail[_sItemID];
+                                            dQty = dQty - (dSODetail[sLineKey] - dShipDetail[sLineKey]);
+                                            dShipDetail[sLineKey] = dSODetail[sLineKey];
                                         }
                                     }
                                 }
@@ -747,19 +747,19 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     dRem = QtyRemaining[i];
 
-                    string _sNewItemID = sPODistNum + "|" + sItemID;
+                    string sLineKey = sPODistNum + "|" + sItemID;
                     if (_duplicateItems.ContainsKey(sItemID))
                     {
-                        _duplicateItems[sItemID].Add(_sNewItemID);
+                        _duplicateItems[sItemID].Add(sLineKey);
                     }
                     else
                     {
                         List<string> lstItemIDs = new List<string>();
-                        lstItemIDs.Add(_sNewItemID);
+                        lstItemIDs.Add(sLineKey);
                         _duplicateItems.Add(sItemID, lstItemIDs);
                     }
 
-                    dSODetail.Add(_sNewItemID, dRem);
+                    dSODetail.Add(sLineKey, dRem);
                     i++;
                 }
             }
@@ -850,22 +850,22 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 if (_duplicateItems.ContainsKey(s))
                 {
                     DupNum = dItemSerialNum[s];
-                    foreach (string DS in _duplicateItems[s])
+                    foreach (string sLineKey in _duplicateItems[s])
                     {
-                        if (dShipDetail.Keys.Contains(DS))
+                        if (dShipDetail.Keys.Contains(sLineKey))
                         {
                             // This conversion succeeds only when the shipped quantity is a whole
                             // number.
-                            j = int.Parse(dShipDetail[DS].ToString());
+                            j = int.Parse(dShipDetail[sLineKey].ToString());
 
                             if (j < DupNum.Count())
                             {
-                                dDup.Add(DS, DupNum.Take(j).ToList());
+                                dDup.Add(sLineKey, DupNum.Take(j).ToList());
                                 DupNum.RemoveRange(i, j);
                             }
                             else
                             {
-                                dDup.Add(DS, DupNum);
+                                dDup.Add(sLineKey, DupNum);
                                 break;
                             }
                         }
@@ -873,12 +873,12 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 }
                 else if (!dAdditionalItem.ContainsKey(s))
                 {
-                    foreach (string _sItemId in dShipDetail.Keys)
+                    foreach (string sLineKey in dShipDetail.Keys)
                     {
-                        if (_sItemId.Substring(_sItemId.IndexOf('|') + 1) == s)
+                        if (sLineKey.Substring(sLineKey.IndexOf('|') + 1) == s)
                         {
                             DupNum = dItemSerialNum[s];
-                            dDup.Add(_sItemId, DupNum);
+                            dDup.Add(sLineKey, DupNum);
                             break;
                         }
                     }

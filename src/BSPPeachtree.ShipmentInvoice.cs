@@ -212,8 +212,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                         {
                             // When no due date is given, it is 30 days after the date. A date of
                             // 03/15/2024 gives 04/14/2024.
-                            DateTime sShipDate = Convert.ToDateTime(xle.Element(xmlField.Name).Value);
-                            writer.WriteElementString("Date_Due", sShipDate.AddDays(30).ToString("MM/dd/yyyy"));
+                            DateTime dtShipDate = Convert.ToDateTime(xle.Element(xmlField.Name).Value);
+                            writer.WriteElementString("Date_Due", dtShipDate.AddDays(30).ToString("MM/dd/yyyy"));
                         }
                     }
                     else
@@ -256,19 +256,19 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 }
                 else if (xmlField.Name != PT_XML_PACK && xmlField.Name != PT_XML_ITEM && xmlField.Name != PT_XML_TARE)
                 {
-                    bool bFlag = false;
+                    bool bOnOrder = false;
                     // Shipment fields that share a name with an order field were already written
                     // from the order loop, so only fields unique to the shipment are written here.
                     foreach (XmlNode soNodes in xmlSoTxn.SelectSingleNode(string.Format("//{0}/{1}", PT_XML_SALES_ORDERS, PT_XML_SALES_ORDER)).ChildNodes)
                     {
-                        bFlag = false;
+                        bOnOrder = false;
                         if (xmlField.Name == soNodes.Name)
                         {
-                            bFlag = true;
+                            bOnOrder = true;
                             break;
                         }
                     }
-                    if (!bFlag)
+                    if (!bOnOrder)
                     {
                         writer.WriteElementString(xmlField.Name, xmlField.InnerXml);
                     }
@@ -517,7 +517,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         private double WriteSOItemLine(XmlTextWriter writer, string _sSONum, XmlNode SOParam, Dictionary<string, double> dShipDetail, Dictionary<string, List<string>> dItemSerialNum, List<string> sSerialNumList)
         {
             double dReturnItemAmount = 0;
-            double iQty = 0;
+            double dQty = 0;
             double dAmount = 0;
             double dUnitPrice = 0;
             string sSOItemID = SOParam.SelectSingleNode(PT_XML_ITEM_ID).InnerXml;
@@ -540,8 +540,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                         {
                            // Serial and non-serial lines both take the quantity from dShipDetail;
                            // a missing key leaves it at 0.
-                           dShipDetail.TryGetValue(sSearchID, out iQty);
-                            writer.WriteElementString(PT_XML_QUANTITY, iQty.ToString());
+                           dShipDetail.TryGetValue(sSearchID, out dQty);
+                            writer.WriteElementString(PT_XML_QUANTITY, dQty.ToString());
                             writer.WriteElementString(PT_XML_DIST_NUM_INV, xmlSoLine.InnerXml);
                             writer.WriteElementString(PT_XML_APPLY_INV, INVENTORY_TRUE);
                             writer.WriteElementString(PT_XML_APPLY_SO_NUM_INV, _sSONum);
@@ -552,7 +552,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                             // The amount is unit price times shipped quantity, negated when
                             // written. A price of 4 with 3 shipped writes -12.
                             double.TryParse(SOParam.SelectSingleNode(PT_XML_UNIT_PRICE).InnerText, out dUnitPrice);
-                            dAmount = dUnitPrice * iQty;
+                            dAmount = dUnitPrice * dQty;
                             if (!String.IsNullOrEmpty(_sAdditionSalesTax))
                             {
                                 if(i == 0)
@@ -587,8 +587,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                 {
                     if (xmlSoLine.Name == PT_XML_DIST_NUM)
                     {
-                        dShipDetail.TryGetValue(sSearchID, out iQty);
-                        writer.WriteElementString(PT_XML_QUANTITY, iQty.ToString());
+                        dShipDetail.TryGetValue(sSearchID, out dQty);
+                        writer.WriteElementString(PT_XML_QUANTITY, dQty.ToString());
                         writer.WriteElementString(PT_XML_DIST_NUM_INV, xmlSoLine.InnerXml);
                         writer.WriteElementString(PT_XML_APPLY_INV, INVENTORY_TRUE);
                         writer.WriteElementString(PT_XML_APPLY_SO_NUM_INV, _sSONum);
@@ -596,7 +596,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                     else if (xmlSoLine.Name == PT_XML_AMOUNT)
                     {
                         double.TryParse(SOParam.SelectSingleNode(PT_XML_UNIT_PRICE).InnerText, out dUnitPrice);
-                        dAmount = dUnitPrice * iQty;
+                        dAmount = dUnitPrice * dQty;
                         if (!String.IsNullOrEmpty(_sAdditionSalesTax) && CheckItemTax(sTaxType))
                         {
                             dReturnItemAmount = dAmount;
@@ -631,7 +631,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
             // item's stored tax type plus one is written and tested, so the same item can yield
             // different values by source.
             int TaxValue = 0;
-            double dAccount = 0;
+            double dStockingUnits = 0;
             List<string> sCheckAdditional = new List<string>();
             XElement xeAddInv = xeSOShipmentLines.Descendants(PT_XML_ORDER).First();
             foreach (string key in dAdditionalItem.Keys)
@@ -734,8 +734,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                                     {
                                         // The item's stocking unit count is written plus one when
                                         // the shipment line has none; a stored 0 becomes 1.
-                                        dAccount = double.Parse(xmlAddItem.Element("Sales_UM_Num_Stocking_Units").Value) + 1;
-                                        writer.WriteElementString("UM_Stocking_Units", dAccount.ToString());
+                                        dStockingUnits = double.Parse(xmlAddItem.Element("Sales_UM_Num_Stocking_Units").Value) + 1;
+                                        writer.WriteElementString("UM_Stocking_Units", dStockingUnits.ToString());
                                     }
                                     
                                     writer.WriteEndElement();
@@ -809,8 +809,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                             }
                             else
                             {
-                                dAccount = double.Parse(xmlAddItem.Element("Sales_UM_Num_Stocking_Units").Value) + 1;
-                                writer.WriteElementString("UM_Stocking_Units", dAccount.ToString());
+                                dStockingUnits = double.Parse(xmlAddItem.Element("Sales_UM_Num_Stocking_Units").Value) + 1;
+                                writer.WriteElementString("UM_Stocking_Units", dStockingUnits.ToString());
                             }
                             writer.WriteEndElement();
                         }

@@ -59,8 +59,8 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 					_sError = ex.Message;
 				}
 
-				XmlNode dXml = GetXmlFromFile(spath);
-				return WriteFrameworkResponseXml(GetTxnSOListXml(dXml, DOCUMENTTYPE_WAREHOUSE_SHIPPING_ORDER_DISPLAY  ), false);
+				XmlNode xAllSalesOrderList = GetXmlFromFile(spath);
+				return WriteFrameworkResponseXml(GetTxnSOListXml(xAllSalesOrderList, DOCUMENTTYPE_WAREHOUSE_SHIPPING_ORDER_DISPLAY  ), false);
 			}
 			catch (Exception ex)
 			{
@@ -190,11 +190,11 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 					_sError = ex.Message;
 				}
 
-				XmlNode dXml = GetXmlFromFile(spath);
+				XmlNode xAllItemList = GetXmlFromFile(spath);
 				// Both checks run on the exported file before the response is built, so they see
 				// the unfiltered item list.
-				CheckItemTypeExist(dXml);
-				CheckLocationIDExist(dXml);
+				CheckItemTypeExist(xAllItemList);
+				CheckLocationIDExist(xAllItemList);
 
 				var ms = new MemoryStream();
 				var xw = new XmlTextWriter(ms, Encoding.UTF8);
@@ -286,7 +286,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 					_sError = ex.Message;
 				}
 
-				XmlNode aXml = GetXmlFromFile(spath);
+				XmlNode xAllItemList = GetXmlFromFile(spath);
 
 				#region FilterSet
 
@@ -295,7 +295,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				// Filters run as a chain, each copying passing lines into a new PAW_Items
 				// container, so the order decides what each later filter sees.
-				CheckItemTypeFilter(aXml, ref xAllTypeLines);
+				CheckItemTypeFilter(xAllItemList, ref xAllTypeLines);
 
 				XElement xAllClassIDLines = new XElement("PAW_Items");
 
@@ -321,7 +321,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 
 				// Field conversion needs the unfiltered export as well, so components can be
 				// described even when those items were filtered out.
-				ConvertFields(ref xAllPriceLevelLines, aXml);
+				ConvertFields(ref xAllPriceLevelLines, xAllItemList);
 
 				var attrAccountID = new XAttribute(XName.Get("AccountID"), ALL);
 				xAllPriceLevelLines.Add(attrAccountID);
@@ -398,7 +398,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 				XmlNode aItemListXml = GetXmlFromFile(spath);
 				// Item defaults supply price levels and custom field names for the catalog, so
 				// they are read before the price and custom field steps.
-				XElement dItemDefaults = XElement.Parse(GetXmlFromFile(spath2).InnerXml);
+				XElement xItemDefaults = XElement.Parse(GetXmlFromFile(spath2).InnerXml);
 
 				#region FilterSet
 
@@ -421,9 +421,9 @@ namespace Obdalia.Int.Platform.BSPPeachtree
 				CheckLocationFilter(xAllActiveClassLines, ref xAllLocationLines);
 
 				XElement xAllPriceLevelLines = new XElement("PAW_Items");
-				CheckPriceLevelFilterForCatalog(xAllLocationLines, dItemDefaults, ref xAllPriceLevelLines);
+				CheckPriceLevelFilterForCatalog(xAllLocationLines, xItemDefaults, ref xAllPriceLevelLines);
 
-				ChangeCustomFieldForCatalog(dItemDefaults, ref xAllPriceLevelLines);
+				ChangeCustomFieldForCatalog(xItemDefaults, ref xAllPriceLevelLines);
 
 				var xCatalogList = new XElement("Catalog");
 

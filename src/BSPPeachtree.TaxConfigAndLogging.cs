@@ -54,14 +54,14 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         /// <returns>The calculated order tax.</returns>
         private double GetTaxAmount(double dAmount, XmlNode xmlSOTxn, Dictionary<string, double> dShipDetail, Dictionary<string, double> dAdditionalItemAmount)
         {
-            double totdoc = 0, totshp = 0, doclinetot = 0, shplinetot = 0, dShpQty;
-            string prod, itm;
+            double totdoc = 0, totshp = 0, docprice = 0, docqty = 0, dShpQty;
+            string linekey, itm;
             // Only the first lines container found anywhere in the document is read; its absence
             // throws a NullReferenceException.
             foreach (XmlNode node in xmlSOTxn.SelectSingleNode("//" + PT_XML_SO_LINES).ChildNodes) // Loop through all lines of the Sales Order/Return
             {
-                doclinetot = 0;
-                shplinetot = 0;
+                docprice = 0;
+                docqty = 0;
                 dShpQty = 0;
 
                 // Distribution number 0 marks a null line; it is skipped so it adds nothing to the
@@ -71,24 +71,24 @@ namespace Obdalia.Int.Platform.BSPPeachtree
                     itm = node.SelectSingleNode(PT_XML_ITEM_ID).InnerXml;
                     // The key is distribution number and item id joined by "|", matching the key
                     // format expected in dShipDetail.
-                    prod = node.SelectSingleNode(PT_XML_DIST_NUM).InnerXml + "|" + itm;
+                    linekey = node.SelectSingleNode(PT_XML_DIST_NUM).InnerXml + "|" + itm;
 
                     if (CheckItemTax(node.SelectSingleNode(PT_XML_TAX_TYPE).InnerText))
                     {
                         // A unit price or quantity that fails to parse counts as 0, so that line
                         // adds nothing to either total.
-                        double.TryParse(node.SelectSingleNode(PT_XML_UNIT_PRICE).InnerText, out doclinetot);
-                        double.TryParse(node.SelectSingleNode(PT_XML_QUANTITY).InnerText, out shplinetot);
-                        totdoc += doclinetot * shplinetot;
+                        double.TryParse(node.SelectSingleNode(PT_XML_UNIT_PRICE).InnerText, out docprice);
+                        double.TryParse(node.SelectSingleNode(PT_XML_QUANTITY).InnerText, out docqty);
+                        totdoc += docprice * docqty;
 
                         // check this against Ship Services list
 
-                        if (dShipDetail.ContainsKey(prod))
+                        if (dShipDetail.ContainsKey(linekey))
                         {
-                            dShipDetail.TryGetValue(prod, out dShpQty);
+                            dShipDetail.TryGetValue(linekey, out dShpQty);
                             // The shipped value uses the document unit price times the shipped
                             // quantity, so partial shipments get a proportional share of the tax.
-                            totshp = totshp + (doclinetot * dShpQty);
+                            totshp = totshp + (docprice * dShpQty);
                         }
                     }
                 }

@@ -294,7 +294,7 @@ namespace Obdalia.Int.Platform.BSPPeachtree
         private const string INVENTORY_DESCENDANT_TYPE = "descendant::Type";
         private const string INVENTORY_ITEM_TYPE_DONT_EXIST = "Error: Item Type '{0}' does not exist in Sage 50.";
 
-        private const string INVENTORY_CUSTOMER_FIELD = "CustomFields";
+        private const string INVENTORY_CUSTOM_FIELDS = "CustomFields";
         private const string INVENTORY_DESCRIPTION = "Description";
         private const string INVENTORY_SUBSTITUTION = "Substitution";
         private const string INVENTORY_SPECILAL_NOTE = "SpecialNote";
